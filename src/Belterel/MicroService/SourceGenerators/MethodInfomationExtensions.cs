@@ -1,0 +1,284 @@
+using Microsoft.CodeAnalysis;
+using Belterel.MicroService.SourceGenerators.Generators;
+using System.Collections.Generic;
+using System.Collections.Immutable;
+using System.Linq;
+
+namespace Belterel.MicroService.SourceGenerators;
+
+internal static class MethodInfomationExtensions
+{
+
+    /// <summary>
+    /// 从方法符号中提取方法信息
+    /// </summary>
+    /// <param name="method">方法符号</param>
+    /// <returns>构造后的方法信息</returns>
+    public static ControllerMethodInfomation ToMethod(this IMethodSymbol method)
+    {
+        // 获取返回类型
+        string returnType = method.ReturnType.ToDisplayString();
+        bool isAsync = returnType.StartsWith("System.Threading.Tasks.Task");
+
+        // 确定 HTTP 方法和路由模板
+        string? httpMethod = null;
+        string? routeTemplate = null;
+
+        // 从方法属性获取信息
+        ImmutableArray<AttributeData> methodAttributes = method.GetAttributes();
+        foreach (var attr in methodAttributes)
+        {
+            switch (attr.AttributeClass?.Name)
+            {
+                case "HttpGetAttribute":
+                    httpMethod = "GET";
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    break;
+                case "HttpPostAttribute":
+                    httpMethod = "POST";
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    break;
+                case "HttpPutAttribute":
+                    httpMethod = "PUT";
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    break;
+                case "HttpDeleteAttribute":
+                    httpMethod = "DELETE";
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    break;
+                case "RouteAttribute":
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    break;
+            }
+        }
+
+        // 如果没有明确的 HTTP 方法，根据方法名推断
+        if (httpMethod == null)
+        {
+            var returnTypeLower = method.Name.ToLowerInvariant();
+            if (returnTypeLower.StartsWith("get"))
+                httpMethod = "GET";
+            else if (
+                returnTypeLower.StartsWith("post")
+                || returnTypeLower.StartsWith("create")
+                || returnTypeLower.StartsWith("add")
+            )
+                httpMethod = "POST";
+            else if (returnTypeLower.StartsWith("put") || returnTypeLower.StartsWith("update"))
+                httpMethod = "PUT";
+            else if (returnTypeLower.StartsWith("delete") || returnTypeLower.StartsWith("remove"))
+                httpMethod = "DELETE";
+            else
+                httpMethod = "POST"; // 默认 POST
+        }
+
+        // 处理参数
+        List<MethodParametorInfomation> parameters = [];
+        foreach (var param in method.Parameters)
+        {
+            var valueFrom = ValueFrom.FromForm;
+            bool hasExplicitBinding = false;
+            string defaultValue = param.HasExplicitDefaultValue
+                ? FormatDefaultValue(param)
+                : null;
+            string key = null;
+
+            // 根据参数属性确定绑定方式
+            foreach (var attr in param.GetAttributes())
+            {
+                switch (attr.AttributeClass?.Name)
+                {
+                    case "FromQueryAttribute":
+                        valueFrom = ValueFrom.FromQuery;
+                        hasExplicitBinding = true;
+                        break;
+                    case "FromBodyAttribute":
+                        valueFrom = ValueFrom.FromBody;
+                        hasExplicitBinding = true;
+                        break;
+                    case "FromFormAttribute":
+                        valueFrom = ValueFrom.FromForm;
+                        hasExplicitBinding = true;
+                        break;
+                    case "FromHeaderAttribute":
+                        valueFrom = ValueFrom.FromHeader;
+                        hasExplicitBinding = true;
+                        break;
+                    case "FromRouteAttribute":
+                        valueFrom = ValueFrom.FromRoute;
+                        hasExplicitBinding = true;
+                        break;
+                    case "FromServicesAttribute":
+                        valueFrom = ValueFrom.FromServices;
+                        hasExplicitBinding = true;
+                        break;
+                    case "FromKeyedServicesAttribute":
+                        valueFrom = ValueFrom.FromKeyedServices;
+                        hasExplicitBinding = true;
+                        key = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                        break;
+                }
+            }
+
+            parameters.Add(
+                new MethodParametorInfomation(
+                    param.Name,
+                    param.Type.ToDisplayString(),
+                    defaultValue,
+                    valueFrom,
+                    hasExplicitBinding,
+                    key,
+                    param.GetDocCommentXml()
+                )
+            );
+        }
+
+        // 获取方法注释
+        var comment = method.GetDocCommentXml();
+
+        // 返回方法信息
+        return new ControllerMethodInfomation(
+            method.Name,
+            returnType,
+            httpMethod,
+            routeTemplate,
+            isAsync,
+            parameters,
+            [.. methodAttributes],
+            comment
+        );
+    }
+
+    private static string FormatDefaultValue(IParameterSymbol parameter)
+    {
+        if (parameter.ExplicitDefaultValue == null)
+            return "null";
+
+        // 根据参数类型格式化默认值
+        return parameter.Type.SpecialType switch
+        {
+            SpecialType.System_String => $"\"{parameter.ExplicitDefaultValue}\"",
+            SpecialType.System_Boolean =>
+                parameter.ExplicitDefaultValue.ToString()?.ToLower() ?? "false",
+            SpecialType.System_Char => $"'{parameter.ExplicitDefaultValue}'",
+            SpecialType.System_Double => $"{parameter.ExplicitDefaultValue}d",
+            SpecialType.System_Single => $"{parameter.ExplicitDefaultValue}f",
+            SpecialType.System_Decimal => $"{parameter.ExplicitDefaultValue}m",
+            SpecialType.System_Int64 => $"{parameter.ExplicitDefaultValue}L",
+            SpecialType.System_UInt64 => $"{parameter.ExplicitDefaultValue}UL",
+            _ => parameter.ExplicitDefaultValue.ToString() ?? "null",
+        };
+    }
+
+    internal static string GenerateParameterDeclaration(
+        this MethodParametorInfomation param,
+        string routeTemplate,
+        string defaultValueFrom
+    )
+    {
+        if (
+            param.ValueFrom == ValueFrom.FromServices
+            || param.ValueFrom == ValueFrom.FromKeyedServices
+        )
+        {
+            return (
+                    param.ValueFrom switch
+                    {
+                        ValueFrom.FromServices => "[FromServices] ",
+                        ValueFrom.FromKeyedServices
+                            when !string.IsNullOrEmpty(param.Key) => $"[FromKeyedServices(\"{param.Key}\")] ",
+                        _ => "[FromServices] ",
+                    }
+                )
+                + param.Type
+                + " "
+                + param.Name;
+        }
+        else
+        {
+            // 检查是否是路由参数
+            bool isRouteParam = false;
+            if (routeTemplate != null && !string.IsNullOrEmpty(routeTemplate))
+            {
+                // 检查 routeTemplate 是否包含参数名或 {param} 形式
+                isRouteParam =
+                    routeTemplate.Contains("{" + param.Name + "}")
+                    || routeTemplate.Contains("{" + param.Name + ":")
+                    || routeTemplate.Contains("{" + param.Name + "?}"); // 可选参数
+            }
+
+            if (isRouteParam)
+            {
+                // 从路由获取参数
+                return "[FromRoute] " + param.Type + " " + param.Name;
+            }
+            else if (param.HasExplicitBinding)
+            {
+                // 使用明确绑定
+                string bindingAttribute = param.ValueFrom switch
+                {
+                    ValueFrom.FromQuery => "[FromQuery] ",
+                    ValueFrom.FromBody => "[FromBody] ",
+                    ValueFrom.FromHeader => "[FromHeader] ",
+                    ValueFrom.FromRoute => "[FromRoute] ",
+                    ValueFrom.FromForm => "[FromForm] ",
+                    _ => "[FromForm] ",
+                };
+                return bindingAttribute
+                    + param.Type
+                    + " "
+                    + param.Name
+                    + GetDefaultValueOrUserValue(param);
+            }
+            else
+            {
+                // 使用默认绑定方式
+                string bindingAttribute = GetBindingAttributeFromConfig(defaultValueFrom);
+                return bindingAttribute
+                    + param.Type
+                    + " "
+                    + param.Name
+                    + GetDefaultValueOrUserValue(param);
+            }
+        }
+    }
+
+    private static string GetDefaultValueOrUserValue(MethodParametorInfomation param)
+    {
+        if (!string.IsNullOrEmpty(param.DefaultValue))
+        {
+            return " = " + param.DefaultValue;
+        }
+
+        // 否则根据类型设置默认值
+        return GetDefaultValue(param.Type);
+    }
+
+    private static string GetBindingAttributeFromConfig(string valueFrom)
+    {
+        return valueFrom switch
+        {
+            "FromQuery" => "[FromQuery] ",
+            "FromBody" => "[FromBody] ",
+            "FromHeader" => "[FromHeader] ",
+            "FromRoute" => "[FromRoute] ",
+            "FromServices" => "[FromServices] ",
+            _ => "[FromForm] ",
+        };
+    }
+
+    private static string GetDefaultValue(string typeName)
+    {
+        return typeName switch
+        {
+            "string" => " = \"\"",
+            "int" => " = 0",
+            "long" => " = 0L",
+            "double" => " = 0.0",
+            "float" => " = 0.0f",
+            "decimal" => " = 0m",
+            "bool" => " = false",
+            _ => typeName.EndsWith("?") ? " = null" : " = null",
+        };
+    }
+}
