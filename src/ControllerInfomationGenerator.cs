@@ -101,8 +101,8 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         foreach (var controller in controllers)
         {
             // 2. 构造请求路径
-            //除去后缀Controller  /test/{pathstring}
-            string controllerName = (controller.Name.EndsWith("Controller") ? controller.Name.Substring(0, controller.Name.Length - "Controller".Length) : controller.Name).ToLowerInvariant();
+            //与路由注册相同的前缀: [Route]模板,否则为去掉Controller的小写类名  /test/{pathstring}
+            string controllerName = (controller.RuteTemplate ?? controller.Name.ToLower().Replace("controller", string.Empty)).TrimStart('/');
 
             //获取控制器支持的签名属性
             string? controllerSupportAttribute = controller.Attributes.FirstOrDefault(t => t != null && t.Name.EndsWith("SignatureAttribute"))?.Name ?? "";
@@ -251,7 +251,10 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         codeBuilder.AppendLine("using Microsoft.AspNetCore.Routing;");
         codeBuilder.AppendLine("using Microsoft.Extensions.DependencyInjection;");
         codeBuilder.AppendLine("using System.Threading.Tasks;");
-        codeBuilder.AppendLine($"using {controllers.FirstOrDefault()?.Namespace};");
+        foreach (var ns in controllers.Select(c => c.Namespace).Distinct())
+        {
+            codeBuilder.AppendLine($"using {ns};");
+        }
         // 4. 命名空间和类定义
         codeBuilder.AppendLine($"namespace Belterel.MicroService;");
         codeBuilder.AppendLine($"");
