@@ -10,9 +10,11 @@ public class ShopTests(WebApplicationFactory<Program> factory) : IClassFixture<W
 {
     readonly HttpClient client = factory.CreateClient();
 
-    Task<string> Post(string path, params (string Key, string Value)[] form)
-        => client.PostAsync(path, new FormUrlEncodedContent(form.Select(f => KeyValuePair.Create(f.Key, f.Value))))
-            .ContinueWith(t => t.Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Unwrap();
+    async Task<string> Post(string path, params (string Key, string Value)[] form)
+    {
+        var response = await client.PostAsync(path, new FormUrlEncodedContent(form.Select(f => KeyValuePair.Create(f.Key, f.Value))));
+        return await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+    }
 
     [Fact]
     public async Task Actions_answer_from_the_query_the_form_and_the_route()
