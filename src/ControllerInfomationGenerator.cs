@@ -315,7 +315,7 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         codeBuilder.AppendLine($"namespace {controller.Namespace};");
         codeBuilder.AppendLine($"");
         codeBuilder.AppendLine($"/// <summary>");
-        codeBuilder.AppendLine($"/// {controller.Comment?.GetSummary()}");
+        codeBuilder.AppendLine($"/// {controller.Comment?.GetSummary()?.Replace("\n", "\n/// ")}");
         codeBuilder.AppendLine($"/// </summary>");
         codeBuilder.AppendLine($"public partial class {controller.Name} : {baseClass}");
         codeBuilder.AppendLine("{");

@@ -17,23 +17,44 @@ public class GeneratorTests
 
         """;
 
+    /// <summary>The implicit usings of a web project, which the generated code rests on.</summary>
+    const string ImplicitUsings = """
+        global using System;
+        global using System.Collections.Generic;
+        global using System.Linq;
+        global using Microsoft.Extensions.DependencyInjection;
+        """;
+
+    /// <summary>The test host's assemblies, less the example, which holds generated classes of its own.</summary>
     static readonly MetadataReference[] References = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!)
         .Split(Path.PathSeparator)
+        .Where(path => Path.GetFileName(path) != "Shop.dll")
         .Select(path => (MetadataReference)MetadataReference.CreateFromFile(path))
         .ToArray();
 
-    /// <summary>The generated sources by hint name.</summary>
-    static Dictionary<string, string> Generate(params string[] sources)
+    static readonly CSharpParseOptions ParseOptions = new(LanguageVersion.Latest, DocumentationMode.Parse);
+
+    /// <summary>Runs the generator over the sources; output is the web project with the generated sources in it.</summary>
+    static GeneratorDriver Run(string[] sources, out Compilation output)
     {
-        var parseOptions = new CSharpParseOptions(LanguageVersion.Latest, DocumentationMode.Parse);
         var compilation = CSharpCompilation.Create(
             "Web",
-            sources.Select(source => CSharpSyntaxTree.ParseText(Usings + source, parseOptions)),
+            sources.Select(source => CSharpSyntaxTree.ParseText(Usings + source, ParseOptions)),
             References,
             new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary));
-        var driver = CSharpGeneratorDriver.Create([new ControllerInfomationGenerator().AsSourceGenerator()], parseOptions: parseOptions);
-        return driver.RunGenerators(compilation).GetRunResult().Results.Single().GeneratedSources
-            .ToDictionary(s => s.HintName, s => s.SourceText.ToString());
+        return CSharpGeneratorDriver.Create([new ControllerInfomationGenerator().AsSourceGenerator()], parseOptions: ParseOptions)
+            .RunGeneratorsAndUpdateCompilation(compilation, out output, out _);
+    }
+
+    /// <summary>The generated sources by hint name.</summary>
+    static Dictionary<string, string> Generate(params string[] sources) => Run(sources, out _).GetRunResult().Results.Single().GeneratedSources
+        .ToDictionary(s => s.HintName, s => s.SourceText.ToString());
+
+    /// <summary>The errors of the web project once the generated sources are in it.</summary>
+    static string[] Errors(params string[] sources)
+    {
+        Run(sources, out var output);
+        return [.. output.AddSyntaxTrees(CSharpSyntaxTree.ParseText(ImplicitUsings, ParseOptions)).GetDiagnostics().Where(d => d.Severity == DiagnosticSeverity.Error).Select(d => d.ToString())];
     }
 
     static string Endpoints(params string[] sources) => Generate(sources)["Application.Extensions.Generators.g.cs"];
@@ -113,10 +134,42 @@ public class GeneratorTests
             {
                 [HttpGet("item/{id}")]
                 public IResult GetItem(int id, [FromHeader] string token, string name, int page = 3) => null!;
+
+                [Route("stock/{id}"), HttpGet]
+                public IResult GetStock(int id) => null!;
             }
             """);
 
         Assert.Contains("(ItemController controller, [FromRoute] int id, [FromHeader] string token = \"\", [FromForm] string name = \"\", [FromForm] int page = 3)=>controller.GetItem(id, token, name, page);", code);
+        Assert.Contains("itemGroup.MapGet(\"/stock/{id}\", itemcontroller_getstock_get)", code);
+        Assert.Contains("(ItemController controller, [FromRoute] int id)=>controller.GetStock(id);", code);
+    }
+
+    [Fact]
+    public void Generated_code_compiles_with_quoted_docs_a_late_service_parameter_and_enum_or_nullable_parameters()
+    {
+        var errors = Errors("""
+            namespace Web;
+            public enum Level { Low, High }
+            public interface IClock { }
+            /// <summary>
+            /// The "edge" cases \ of
+            /// two lines.
+            /// </summary>
+            [Controller]
+            public partial class EdgeController
+            {
+                /// <summary>Finds a "good" \ by its id.</summary>
+                /// <remarks>Over
+                /// two lines.</remarks>
+                /// <param name="name">The "name".</param>
+                [HttpGet("find/{id}")]
+                public IResult GetFind(int id, string name, [FromServices] IClock clock, Level sort,
+                    Level level = Level.High, Level? nullableLevel = Level.High, bool? active = true) => null!;
+            }
+            """);
+
+        Assert.Empty(errors);
     }
 
     [Fact]

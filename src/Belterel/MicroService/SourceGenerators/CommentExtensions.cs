@@ -30,7 +30,10 @@ namespace Belterel.MicroService.SourceGenerators
 
                     if (structure != null)
                     {
-                        string xmlCommentText = structure.ToFullString();
+                        // 去掉每行的注释前缀(/// 或 *)
+                        string xmlCommentText = structure.ReplaceTrivia(
+                            structure.DescendantTrivia(descendIntoTrivia: true).Where(t => t.IsKind(SyntaxKind.DocumentationCommentExteriorTrivia)),
+                            (_, _) => default).ToFullString();
 
                         // 包裹根元素以避免解析器报错
                         try

@@ -1,4 +1,5 @@
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using Microsoft.CodeAnalysis.Text;
 using Belterel.MicroService.SourceGenerators.Generators;
@@ -207,13 +208,13 @@ namespace Belterel.MicroService.SourceGenerators
                         break;
                 }
                 sourceBuilder.AppendLine("             .WithOpenApi(options =>{");
-                sourceBuilder.AppendLine("                options.Summary = \"" + method.Comment?.GetSummary() + "\";");
-                sourceBuilder.AppendLine("                options.Description = \"" + method.Comment?.GetRemarks() + "\";");
-                sourceBuilder.AppendLine("                options.Tags = [new() {Name = \"" + controller.Comment?.GetSummary() + "\"}];");
+                sourceBuilder.AppendLine("                options.Summary = " + SymbolDisplay.FormatLiteral(method.Comment?.GetSummary() ?? "", true) + ";");
+                sourceBuilder.AppendLine("                options.Description = " + SymbolDisplay.FormatLiteral(method.Comment?.GetRemarks() ?? "", true) + ";");
+                sourceBuilder.AppendLine("                options.Tags = [new() {Name = " + SymbolDisplay.FormatLiteral(controller.Comment?.GetSummary() ?? "", true) + "}];");
                 sourceBuilder.AppendLine("                options.Parameters = [");
                 foreach (var parameter in method.Parameters)
                 {
-                    sourceBuilder.AppendLine($"                new(){{Name=\"{parameter.Name}\",Description = \"{method.Comment?.GetParamComment(parameter.Name)}\",");
+                    sourceBuilder.AppendLine($"                new(){{Name=\"{parameter.Name}\",Description = {SymbolDisplay.FormatLiteral(method.Comment?.GetParamComment(parameter.Name) ?? "", true)},");
                     sourceBuilder.AppendLine("                 Schema=new(){ ");
                     sourceBuilder.AppendLine($"                     Type = \"{parameter.Type}\"");
                     sourceBuilder.AppendLine("                     }");

@@ -1,5 +1,7 @@
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Belterel.MicroService.SourceGenerators.Generators;
+using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
@@ -32,19 +34,19 @@ internal static class MethodInfomationExtensions
             {
                 case "HttpGetAttribute":
                     httpMethod = "GET";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "HttpPostAttribute":
                     httpMethod = "POST";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "HttpPutAttribute":
                     httpMethod = "PUT";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "HttpDeleteAttribute":
                     httpMethod = "DELETE";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "RouteAttribute":
                     routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
@@ -78,9 +80,10 @@ internal static class MethodInfomationExtensions
         {
             var valueFrom = ValueFrom.FromForm;
             bool hasExplicitBinding = false;
+            // 没有默认值的枚举参数取 default(Guid、DateTime 等结构的 default 不被最小 API 的参数绑定接受)
             string defaultValue = param.HasExplicitDefaultValue
                 ? FormatDefaultValue(param)
-                : null;
+                : param.Type.TypeKind == TypeKind.Enum ? "default" : null;
             string key = null;
 
             // 根据参数属性确定绑定方式
@@ -154,18 +157,23 @@ internal static class MethodInfomationExtensions
         if (parameter.ExplicitDefaultValue == null)
             return "null";
 
+        // 可空类型按其基础类型格式化默认值
+        var type = parameter.Type is INamedTypeSymbol { OriginalDefinition.SpecialType: SpecialType.System_Nullable_T } nullable
+            ? nullable.TypeArguments[0]
+            : parameter.Type;
         // 根据参数类型格式化默认值
-        return parameter.Type.SpecialType switch
+        return type.SpecialType switch
         {
-            SpecialType.System_String => $"\"{parameter.ExplicitDefaultValue}\"",
+            SpecialType.System_String => SymbolDisplay.FormatLiteral((string)parameter.ExplicitDefaultValue, true),
             SpecialType.System_Boolean =>
                 parameter.ExplicitDefaultValue.ToString()?.ToLower() ?? "false",
-            SpecialType.System_Char => $"'{parameter.ExplicitDefaultValue}'",
-            SpecialType.System_Double => $"{parameter.ExplicitDefaultValue}d",
-            SpecialType.System_Single => $"{parameter.ExplicitDefaultValue}f",
-            SpecialType.System_Decimal => $"{parameter.ExplicitDefaultValue}m",
+            SpecialType.System_Char => SymbolDisplay.FormatLiteral((char)parameter.ExplicitDefaultValue, true),
+            SpecialType.System_Double => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}d"),
+            SpecialType.System_Single => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}f"),
+            SpecialType.System_Decimal => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}m"),
             SpecialType.System_Int64 => $"{parameter.ExplicitDefaultValue}L",
             SpecialType.System_UInt64 => $"{parameter.ExplicitDefaultValue}UL",
+            _ when type.TypeKind == TypeKind.Enum => $"({type.ToDisplayString()})({parameter.ExplicitDefaultValue})",
             _ => parameter.ExplicitDefaultValue.ToString() ?? "null",
         };
     }
@@ -192,7 +200,8 @@ internal static class MethodInfomationExtensions
                 )
                 + param.Type
                 + " "
-                + param.Name;
+                + param.Name
+                + GetDefaultValueOrUserValue(param);
         }
         else
         {
