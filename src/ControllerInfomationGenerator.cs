@@ -135,7 +135,17 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         codeBuilder.AppendLine("        /// <returns>如果路径允许匿名访问则返回 true，否则返回 false</returns>");
         codeBuilder.AppendLine("        /// <exception cref=\"ArgumentNullException\">当 options 或 pathString 为 null 时抛出</exception>");
         codeBuilder.AppendLine("        public static bool AllowUnSignature(this MicroServiceOptions options, string pathString)");
-        codeBuilder.AppendLine("        =>AllowAnonymous.Any(t=>string.Equals(t, pathString?.TrimEnd('/'), StringComparison.InvariantCultureIgnoreCase));");
+        codeBuilder.AppendLine("        =>AllowAnonymous.Any(t=>IsMatch(t, pathString?.TrimEnd('/')));");
+        codeBuilder.AppendLine("        /// <summary>");
+        codeBuilder.AppendLine("        /// 逐段比较请求路径与路由模板,模板中的 {参数} 段与任意一段相符");
+        codeBuilder.AppendLine("        /// </summary>");
+        codeBuilder.AppendLine("        static bool IsMatch(string template, string path)");
+        codeBuilder.AppendLine("        {");
+        codeBuilder.AppendLine("            var templateSegments = template.Split('/');");
+        codeBuilder.AppendLine("            var pathSegments = path?.Split('/');");
+        codeBuilder.AppendLine("            return templateSegments.Length == pathSegments?.Length");
+        codeBuilder.AppendLine("                && templateSegments.Zip(pathSegments, (t, p) => t.StartsWith(\"{\") || string.Equals(t, p, StringComparison.InvariantCultureIgnoreCase)).All(m => m);");
+        codeBuilder.AppendLine("        }");
         codeBuilder.AppendLine("    }");
         codeBuilder.AppendLine("}");
 
@@ -160,7 +170,7 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         sb.AppendLine();
 
         // 动态生成 using 语句
-        var usingNamespaces = controllers.Select(c => c.Namespace).Distinct().ToList();
+        var usingNamespaces = controllers.Select(c => c.Namespace).Where(ns => ns.Length > 0).Distinct().ToList();
         foreach (var ns in usingNamespaces)
         {
             sb.AppendLine($"using {ns};");
@@ -251,7 +261,7 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         codeBuilder.AppendLine("using Microsoft.AspNetCore.Routing;");
         codeBuilder.AppendLine("using Microsoft.Extensions.DependencyInjection;");
         codeBuilder.AppendLine("using System.Threading.Tasks;");
-        foreach (var ns in controllers.Select(c => c.Namespace).Distinct())
+        foreach (var ns in controllers.Select(c => c.Namespace).Where(ns => ns.Length > 0).Distinct())
         {
             codeBuilder.AppendLine($"using {ns};");
         }
@@ -312,7 +322,7 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         codeBuilder.AppendLine($"using Belterel.MicroService;");
 
         // 4. 命名空间和类定义开始
-        codeBuilder.AppendLine($"namespace {controller.Namespace};");
+        if (controller.Namespace.Length > 0) codeBuilder.AppendLine($"namespace {controller.Namespace};");
         codeBuilder.AppendLine($"");
         codeBuilder.AppendLine($"/// <summary>");
         codeBuilder.AppendLine($"/// {controller.Comment?.GetSummary()?.Replace("\n", "\n/// ")}");

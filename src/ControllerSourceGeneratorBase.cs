@@ -234,7 +234,7 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
         var className = classSymbol.Name.EndsWith("Controller") ? classSymbol.Name.Substring(0, classSymbol.Name.Length - 10) : classSymbol.Name;
 
         var name = classSymbol.Name;
-        var Namespace = classSymbol.ContainingNamespace.ToDisplayString();
+        var Namespace = classSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : classSymbol.ContainingNamespace.ToDisplayString();
 
         // Without a Route attribute the prefix is "/" plus the stripped class name, lowercased, so
         // OrderController gives "/order". An explicit Route prefix is kept exactly as written,
@@ -378,7 +378,8 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
 
         // Attributes are matched by simple name and processed in order, so the last verb attribute
         // wins. A Route attribute sets only the template, so [HttpGet] together with [Route("x")]
-        // gives GET with template x, and an attribute without arguments leaves the template null.
+        // gives GET with template x, and a verb attribute without arguments keeps the template
+        // read so far.
         foreach (var attribute in method.GetAttributes())
         {
             var attrName = attribute.AttributeClass?.Name;
@@ -387,19 +388,23 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
             {
                 case "HttpGetAttribute":
                     httpMethod = "GET";
-                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? template;
                     break;
                 case "HttpPostAttribute":
                     httpMethod = "POST";
-                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? template;
                     break;
                 case "HttpPutAttribute":
                     httpMethod = "PUT";
-                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? template;
                     break;
                 case "HttpDeleteAttribute":
                     httpMethod = "DELETE";
-                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? template;
+                    break;
+                case "HttpPatchAttribute":
+                    httpMethod = "PATCH";
+                    template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? template;
                     break;
                 case "RouteAttribute":
                     template = attribute.ConstructorArguments.FirstOrDefault().Value?.ToString();
@@ -433,8 +438,10 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
             var isExplicit = false;
             string? keyedServiceKey = null;
             // The default value is stored as C# literal source text so that generated code can
-            // emit it directly.
-            var defaultValue = parameter.HasExplicitDefaultValue ? FormatDefaultValue(parameter) : null;
+            // emit it directly. An enum parameter without one gets default; the default of other
+            // structs such as Guid or DateTime is refused by the minimal-API parameter binding.
+            var defaultValue = parameter.HasExplicitDefaultValue ? FormatDefaultValue(parameter)
+                : parameter.Type.TypeKind == TypeKind.Enum ? "default" : null;
 
             foreach (var attribute in parameter.GetAttributes())
             {
@@ -496,9 +503,10 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
     }
 
     /// <summary>
-    /// Turns a default value into literal source text. A string abc becomes "abc" in quotes, true
-    /// becomes true, 1.5 as a double becomes 1.5d, 10 as a long becomes 10L, a char x becomes 'x',
-    /// and null becomes the text null. Any other type uses the value's own ToString.
+    /// Turns a default value into literal source text. A string abc becomes "abc" in quotes and a
+    /// char x becomes 'x', both escaped, true becomes true, 1.5 as a double becomes 1.5d whatever
+    /// the culture, 10 as a long becomes 10L, an enum member becomes its number cast to the enum
+    /// type, and null becomes the text null. Any other type uses the value's own ToString.
     /// </summary>
     private static string FormatDefaultValue(IParameterSymbol parameter)
     {
@@ -509,14 +517,15 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
 
         return parameter.Type.SpecialType switch
         {
-            SpecialType.System_String => $"\"{parameter.ExplicitDefaultValue}\"",
+            SpecialType.System_String => SymbolDisplay.FormatLiteral((string)parameter.ExplicitDefaultValue, true),
             SpecialType.System_Boolean => parameter.ExplicitDefaultValue.ToString()?.ToLower() ?? "false",
-            SpecialType.System_Char => $"'{parameter.ExplicitDefaultValue}'",
-            SpecialType.System_Double => $"{parameter.ExplicitDefaultValue}d",
-            SpecialType.System_Single => $"{parameter.ExplicitDefaultValue}f",
-            SpecialType.System_Decimal => $"{parameter.ExplicitDefaultValue}m",
+            SpecialType.System_Char => SymbolDisplay.FormatLiteral((char)parameter.ExplicitDefaultValue, true),
+            SpecialType.System_Double => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}d"),
+            SpecialType.System_Single => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}f"),
+            SpecialType.System_Decimal => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}m"),
             SpecialType.System_Int64 => $"{parameter.ExplicitDefaultValue}L",
             SpecialType.System_UInt64 => $"{parameter.ExplicitDefaultValue}UL",
+            _ when parameter.Type.TypeKind == TypeKind.Enum => $"({parameter.Type.ToDisplayString()})({parameter.ExplicitDefaultValue})",
             _ => parameter.ExplicitDefaultValue.ToString() ?? "null"
         };
     }

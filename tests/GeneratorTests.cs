@@ -80,6 +80,7 @@ public class GeneratorTests
                 public IResult DeleteK() => null!;
                 public IResult RemoveL() => null!;
                 public IResult ListM() => null!;
+                [HttpPatch("items/{id}")] public IResult UpdateN(int id) => null!;
             }
             """);
 
@@ -96,6 +97,7 @@ public class GeneratorTests
         Assert.Contains("verbGroup.MapDelete(\"/deletek\"", code);
         Assert.Contains("verbGroup.MapDelete(\"/removel\"", code);
         Assert.Contains("verbGroup.MapPost(\"/listm\"", code);
+        Assert.Contains("verbGroup.MapPatch(\"/items/{id}\"", code);
     }
 
     [Fact]
@@ -238,6 +240,12 @@ public class GeneratorTests
 
         Assert.Contains("using Web.Sales;", code);
         Assert.Contains("using Web.Stock;", code);
+    }
+
+    [Fact]
+    public void Generated_code_compiles_for_a_controller_in_the_global_namespace()
+    {
+        Assert.Empty(Errors("[Controller] public partial class RootController { public IResult GetPing() => null!; }"));
     }
 
     [Fact]

@@ -65,6 +65,7 @@ public class ShopTests(WebApplicationFactory<Program> factory) : IClassFixture<W
     {
         var options = new MicroServiceOptions();
         Assert.True(options.AllowUnSignature("/shop/getopen"));
+        Assert.True(options.AllowUnSignature("/shop/item/7"));
         Assert.False(options.AllowUnSignature("/shop/getsecret"));
     }
 }

@@ -29,7 +29,7 @@ public partial class ShopController
     /// Reads one item by its id.
     /// </summary>
     /// <param name="id">The item's id.</param>
-    [HttpGet("item/{id}")]
+    [HttpGet("item/{id}"), AllowUnSignature]
     public IResult GetItem(int id) => Results.Ok($"item {id}");
 
     /// <summary>

@@ -81,7 +81,17 @@ internal class MicroServiceOptionsExtensionsSourceGenerator : ControllerSourceGe
         builder.AppendLine("        /// <returns>如果路径允许匿名访问则返回 true，否则返回 false</returns>");
         builder.AppendLine("        /// <exception cref=\"ArgumentNullException\">当 options 或 pathString 为 null 时抛出</exception>");
         builder.AppendLine("        public static bool IsAllowAnonymous(this MicroServiceOptions options, string pathString)");
-        builder.AppendLine("        =>pathString is null ? throw new ArgumentNullException(nameof(pathString)) : AllowAnonymous.Any(t=>string.Equals(t, pathString, StringComparison.OrdinalIgnoreCase));");
+        builder.AppendLine("        =>pathString is null ? throw new ArgumentNullException(nameof(pathString)) : AllowAnonymous.Any(t=>IsMatch(t, pathString));");
+        builder.AppendLine("        /// <summary>");
+        builder.AppendLine("        /// 逐段比较请求路径与路由模板,模板中的 {参数} 段与任意一段相符");
+        builder.AppendLine("        /// </summary>");
+        builder.AppendLine("        static bool IsMatch(string template, string path)");
+        builder.AppendLine("        {");
+        builder.AppendLine("            var templateSegments = template.Split('/');");
+        builder.AppendLine("            var pathSegments = path.Split('/');");
+        builder.AppendLine("            return templateSegments.Length == pathSegments.Length");
+        builder.AppendLine("                && templateSegments.Zip(pathSegments, (t, p) => t.StartsWith(\"{\") || string.Equals(t, p, StringComparison.OrdinalIgnoreCase)).All(m => m);");
+        builder.AppendLine("        }");
         builder.AppendLine("    }");
         builder.AppendLine("}");
 

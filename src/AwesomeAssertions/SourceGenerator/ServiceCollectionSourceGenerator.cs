@@ -45,7 +45,7 @@ internal class ServiceCollectionSourceGenerator : ControllerSourceGeneratorBase
         sb.AppendLine("using Microsoft.AspNetCore.Mvc;");
         sb.AppendLine();
 
-        var namespaces = controllers.Select(c => c.Namespace).Distinct().ToList();
+        var namespaces = controllers.Select(c => c.Namespace).Where(ns => ns.Length > 0).Distinct().ToList();
         foreach (var ns in namespaces)
         {
             sb.AppendLine($"using {ns};");

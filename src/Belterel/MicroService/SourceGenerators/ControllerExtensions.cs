@@ -203,6 +203,9 @@ namespace Belterel.MicroService.SourceGenerators
                     case "DELETE":
                         sourceBuilder.AppendLine($"        {group}.MapDelete(\"/{path}\", {identity}).DisableAntiforgery()");
                         break;
+                    case "PATCH":
+                        sourceBuilder.AppendLine($"        {group}.MapPatch(\"/{path}\", {identity}).DisableAntiforgery()");
+                        break;
                     default:
                         sourceBuilder.AppendLine($"        {group}.MapPost(\"/{path}\",{identity}).DisableAntiforgery()");
                         break;

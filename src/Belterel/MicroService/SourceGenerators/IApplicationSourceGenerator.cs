@@ -58,7 +58,7 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
         source.AppendLine();
 
         // 收集发现控制器的命名空间
-        var namespaces = controllers.Select(c => c.Namespace).Distinct().ToList();
+        var namespaces = controllers.Select(c => c.Namespace).Where(ns => ns.Length > 0).Distinct().ToList();
         foreach (var ns in namespaces)
         {
             source.AppendLine($"using {ns};");
@@ -262,7 +262,7 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
         {
             var overload = sortedOverloads[i];
             var condition = GenerateOverloadCondition(overload, allParameters, requiredParameters);
-            var call = GenerateOverloadCall(overload, methodName, isAsync);
+            var call = GenerateOverloadCall(overload, methodName);
             
             if (i == 0) // 第一个条件
             {
@@ -302,6 +302,8 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
         source.AppendLine();
         source.AppendLine(
             $"        // {method.MethodName} 方法映射 ({method.HttpMethod}){(string.IsNullOrEmpty(nameSuffix) ? "" : " - 重载" + nameSuffix.Replace("_", ""))}");
+        // 每个映射放在自己的块中,不同路由的同名方法的本地函数才不会重名
+        source.AppendLine("        {");
         GenerateLambdaFunction(source, controller, method, lambdaName, defaultValueFrom);
 
         var httpMethod = method.HttpMethod.ToUpper();
@@ -319,10 +321,14 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
             case "DELETE":
                 source.AppendLine($"        {controllerName.ToLower()}Group.MapDelete(\"/{route}\", {lambdaName});");
                 break;
+            case "PATCH":
+                source.AppendLine($"        {controllerName.ToLower()}Group.MapPatch(\"/{route}\", {lambdaName});");
+                break;
             default:
                 source.AppendLine($"        {controllerName.ToLower()}Group.MapPost(\"/{route}\", {lambdaName});");
                 break;
         }
+        source.AppendLine("        }");
     }
 
     private static string GenerateOverloadCall(ControllerMethodInfo overload, string methodName)
@@ -362,7 +368,8 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
                 // so it must be its default value for this overload to be selected
                 if (param.Type.EndsWith("?") || param.Type == "string")
                 {
-                    conditions.Add($"{param.Name} == null");
+                    // 未传的 string 参数绑定为其默认值 ""
+                    conditions.Add(param.Type == "string" ? $"string.IsNullOrEmpty({param.Name})" : $"{param.Name} == null");
                 }
                 else if (param.Type == "int" || param.Type == "long" || param.Type == "double" || 
                          param.Type == "float" || param.Type == "decimal")
@@ -399,6 +406,7 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
 
         source.AppendLine();
         source.AppendLine($"        // {methodName} 重载方法合并映射 ({httpMethod})");
+        source.AppendLine("        {");
         GenerateMergedLambdaFunction(source, controller, methodName, overloads, lambdaName, defaultValueFrom);
 
         switch (httpMethod.ToUpper())
@@ -415,10 +423,14 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
             case "DELETE":
                 source.AppendLine($"        {controllerName.ToLower()}Group.MapDelete(\"/{route}\", {lambdaName});");
                 break;
+            case "PATCH":
+                source.AppendLine($"        {controllerName.ToLower()}Group.MapPatch(\"/{route}\", {lambdaName});");
+                break;
         default:
                 source.AppendLine($"        {controllerName.ToLower()}Group.MapPost(\"/{route}\", {lambdaName});");
                 break;
         }
+        source.AppendLine("        }");
     }
 
      private static string GenerateParameterDeclaration(MethodParameterInfo param)

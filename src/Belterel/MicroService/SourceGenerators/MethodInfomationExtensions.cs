@@ -48,6 +48,10 @@ internal static class MethodInfomationExtensions
                     httpMethod = "DELETE";
                     routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
+                case "HttpPatchAttribute":
+                    httpMethod = "PATCH";
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
+                    break;
                 case "RouteAttribute":
                     routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
                     break;

@@ -1,4 +1,5 @@
 using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.CodeAnalysis.CSharp.Syntax;
 using System;
 using System.Collections.Generic;
@@ -219,7 +220,7 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
 
         return new ControllerClassInfo(
             classSymbol.Name,
-            classSymbol.ContainingNamespace.ToDisplayString(),
+            classSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : classSymbol.ContainingNamespace.ToDisplayString(),
             attributeData.AttributeClass?.TypeArguments.Select(t => t.ToDisplayString()).ToList() ?? new List<string>(),
             propertyInjections,
             httpContextPropertyFound,
@@ -355,19 +356,23 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
             {
                 case "HttpGetAttribute":
                     httpMethod = "GET";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "HttpPostAttribute":
                     httpMethod = "POST";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "HttpPutAttribute":
                     httpMethod = "PUT";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "HttpDeleteAttribute":
                     httpMethod = "DELETE";
-                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
+                    break;
+                case "HttpPatchAttribute":
+                    httpMethod = "PATCH";
+                    routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString() ?? routeTemplate;
                     break;
                 case "RouteAttribute":
                     routeTemplate = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
@@ -467,14 +472,15 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
 
         return parameter.Type.SpecialType switch
         {
-            SpecialType.System_String => $"\"{parameter.ExplicitDefaultValue}\"",
+            SpecialType.System_String => SymbolDisplay.FormatLiteral((string)parameter.ExplicitDefaultValue, true),
             SpecialType.System_Boolean => parameter.ExplicitDefaultValue.ToString()?.ToLower() ?? "false",
-            SpecialType.System_Char => $"'{parameter.ExplicitDefaultValue}'",
-            SpecialType.System_Double => $"{parameter.ExplicitDefaultValue}d",
-            SpecialType.System_Single => $"{parameter.ExplicitDefaultValue}f",
-            SpecialType.System_Decimal => $"{parameter.ExplicitDefaultValue}m",
+            SpecialType.System_Char => SymbolDisplay.FormatLiteral((char)parameter.ExplicitDefaultValue, true),
+            SpecialType.System_Double => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}d"),
+            SpecialType.System_Single => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}f"),
+            SpecialType.System_Decimal => FormattableString.Invariant($"{parameter.ExplicitDefaultValue}m"),
             SpecialType.System_Int64 => $"{parameter.ExplicitDefaultValue}L",
             SpecialType.System_UInt64 => $"{parameter.ExplicitDefaultValue}UL",
+            _ when parameter.Type.TypeKind == TypeKind.Enum => $"({parameter.Type.ToDisplayString()})({parameter.ExplicitDefaultValue})",
             _ => parameter.ExplicitDefaultValue.ToString() ?? "null"
         };
     }
