@@ -102,7 +102,7 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
         {
             // 2. 构造请求路径
             //与路由注册相同的前缀: [Route]模板,否则为去掉Controller的小写类名  /test/{pathstring}
-            string controllerName = (controller.RuteTemplate ?? controller.Name.ToLower().Replace("controller", string.Empty)).TrimStart('/');
+            string controllerName = (controller.RouteTemplate ?? controller.Name.ToLower().Replace("controller", string.Empty)).TrimStart('/');
 
             //获取控制器支持的签名属性
             string? controllerSupportAttribute = controller.Attributes.FirstOrDefault(t => t != null && t.Name.EndsWith("SignatureAttribute"))?.Name ?? "";

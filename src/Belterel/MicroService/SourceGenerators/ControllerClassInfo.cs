@@ -16,4 +16,4 @@ internal record ControllerClassInfo(
     bool HasHttpContextProperty,
     List<ControllerMethodInfo> Methods,
     IEnumerable<INamedTypeSymbol> Attributes,
-    string RuteTemplate);
+    string RouteTemplate);

@@ -146,7 +146,7 @@ namespace Belterel.MicroService.SourceGenerators
             var sourceBuilder = new StringBuilder();
             var controllerName = controller.Name;
             var group = controllerName.ToLower().Replace("controller", string.Empty) + "Group";
-            var route = (controller.RuteTemplate ?? controllerName.ToLower().Replace("controller", string.Empty));
+            var route = (controller.RouteTemplate ?? controllerName.ToLower().Replace("controller", string.Empty));
             route = route.StartsWith("/") ? route : "/" + route;
             // 构建AddMap
             sourceBuilder.AppendLine($"#region {controller.Name}");

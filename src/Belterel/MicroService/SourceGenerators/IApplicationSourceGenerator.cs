@@ -97,7 +97,7 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
             source.AppendLine();
             source.AppendLine($"        #region 注册 {controller.ClassName} 的路由");
             source.AppendLine();
-            source.AppendLine($"        var {controllerName.ToLower()}Group = endpoints.MapGroup(\"{controller.RuteTemplate ?? controllerName?.ToLower()}\");");
+            source.AppendLine($"        var {controllerName.ToLower()}Group = endpoints.MapGroup(\"{controller.RouteTemplate ?? controllerName?.ToLower()}\");");
 
             // 按 HTTP 方法和路由分组方法，以处理重载
             // 该组将具有相同名称但不同参数的方法视为重载（例如，Search() 和 Search(string title)）
