@@ -115,11 +115,11 @@ internal class ControllerInfomationGenerator : IIncrementalGenerator
             });
             foreach (var method in methods)
             {
-                string methodName2 = (method.RouteTemplate ?? method.Name.ToLower()).Replace("async", string.Empty);
+                string methodPath = (method.RouteTemplate ?? method.Name.ToLower()).Replace("async", string.Empty);
                 //1.方法级别和类级别标记属性了AllowUnSignatureAttribute 标记属性了AllowUnSignatureAttribute
-                if (method.Signature.Equals("AllowUnSignatureAttribute")) set.Add($"/{controllerName}/{methodName2}");
+                if (method.Signature.Equals("AllowUnSignatureAttribute")) set.Add($"/{controllerName}/{methodPath}");
                 //2.类级别标记了AllowUnSignatureAttribute 但方法级别没有标记SignatureAttribute
-                if (controllerSupportAttribute.Equals("AllowUnSignatureAttribute") && !method.Signature.Equals("SignatureAttribute")) set.Add($"/{controllerName}/{methodName2}");
+                if (controllerSupportAttribute.Equals("AllowUnSignatureAttribute") && !method.Signature.Equals("SignatureAttribute")) set.Add($"/{controllerName}/{methodPath}");
             }
         }
 

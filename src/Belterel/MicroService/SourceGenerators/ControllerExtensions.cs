@@ -87,7 +87,7 @@ namespace Belterel.MicroService.SourceGenerators
             if (symbol is null) return null;
 
             // 获取方法和属性
-            var (methodsymbols, abstract_propertysymbols) = GetMembers(symbol, semanticModel.Compilation);
+            var (methodsymbols, propertysymbols) = GetMembers(symbol, semanticModel.Compilation);
 
 
             //解析命名空间
@@ -124,7 +124,7 @@ namespace Belterel.MicroService.SourceGenerators
                 [.. attributes.Select(t => t.AttributeClass)],
                 routeTemplate,//路由模板
                 [.. methodsymbols],
-               [.. abstract_propertysymbols],
+               [.. propertysymbols],
                 comment);
         }
         static bool IsExcludedMethod(IMethodSymbol method)
@@ -165,8 +165,8 @@ namespace Belterel.MicroService.SourceGenerators
                
 
                 var methodName = method.Name.ToLower();
-                var httMethod = method.HttpMethod.ToLower();
-                var identity = controller.Name.ToLower() + "_" + methodName + "_" + httMethod;//标记
+                var httpMethod = method.HttpMethod.ToLower();
+                var identity = controller.Name.ToLower() + "_" + methodName + "_" + httpMethod;//标记
                 var path = string.IsNullOrEmpty(method.RouteTemplate) ? methodName : (method.RouteTemplate ?? "");
                 path = path.Replace("async", string.Empty);
                 //设置请求类型
@@ -178,8 +178,8 @@ namespace Belterel.MicroService.SourceGenerators
                 method.Parameters.ForEach(t =>
                 {
                     arguments.Add(t.Name);
-                    var defration = t.GenerateParameterDeclaration(method.RouteTemplate, defaultValueFrom ?? "FromForm");
-                    parameters.Add(defration);
+                    var declaration = t.GenerateParameterDeclaration(method.RouteTemplate, defaultValueFrom ?? "FromForm");
+                    parameters.Add(declaration);
                 });
 
                 var parameterString = string.Join(", ", parameters);

@@ -61,18 +61,18 @@ internal static class MethodInfomationExtensions
         // 如果没有明确的 HTTP 方法，根据方法名推断
         if (httpMethod == null)
         {
-            var returnTypeLower = method.Name.ToLowerInvariant();
-            if (returnTypeLower.StartsWith("get"))
+            var methodNameLower = method.Name.ToLowerInvariant();
+            if (methodNameLower.StartsWith("get"))
                 httpMethod = "GET";
             else if (
-                returnTypeLower.StartsWith("post")
-                || returnTypeLower.StartsWith("create")
-                || returnTypeLower.StartsWith("add")
+                methodNameLower.StartsWith("post")
+                || methodNameLower.StartsWith("create")
+                || methodNameLower.StartsWith("add")
             )
                 httpMethod = "POST";
-            else if (returnTypeLower.StartsWith("put") || returnTypeLower.StartsWith("update"))
+            else if (methodNameLower.StartsWith("put") || methodNameLower.StartsWith("update"))
                 httpMethod = "PUT";
-            else if (returnTypeLower.StartsWith("delete") || returnTypeLower.StartsWith("remove"))
+            else if (methodNameLower.StartsWith("delete") || methodNameLower.StartsWith("remove"))
                 httpMethod = "DELETE";
             else
                 httpMethod = "POST"; // 默认 POST

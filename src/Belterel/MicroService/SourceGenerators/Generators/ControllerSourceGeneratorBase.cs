@@ -195,7 +195,7 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
                         }
                         else if (attrClass == "Microsoft.Extensions.DependencyInjection.FromKeyedServicesAttribute")
                         {
-                            var requestTypeArg = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                            var key = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
                             // 检查是否已存在相同属性名的注入
                             if (!propertyInjections.Any(p => p.PropertyName == property.Name))
                             {
@@ -203,7 +203,7 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
                                     property.Name,
                                     property.Type.ToDisplayString(),
                                     true,
-                                    requestTypeArg));
+                                    key));
                             }
                             break;
                         }
@@ -245,9 +245,9 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
             var baseControllerDefinition = compilation.GetTypeByMetadataName("Belterel.MicroService.BaseController`2");
             if (baseControllerDefinition is not null)
             {
-                var argType1 = attributeData.AttributeClass.TypeArguments[0];
-                var argType2 = attributeData.AttributeClass.TypeArguments[1];
-                baseControllerType = baseControllerDefinition.Construct(argType1, argType2);
+                var entityType = attributeData.AttributeClass.TypeArguments[0];
+                var dbContextType = attributeData.AttributeClass.TypeArguments[1];
+                baseControllerType = baseControllerDefinition.Construct(entityType, dbContextType);
             }
         }
         else
@@ -401,7 +401,7 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
         {
             var source = ParameterBindingSource.FromForm;
             var hasExplicitSource = false;
-            string? keyedRequestType = null;
+            string? keyedServiceKey = null;
             var defaultValue = param.HasExplicitDefaultValue ? FormatDefaultValue(param) : null;
 
             foreach (var attr in param.GetAttributes())
@@ -436,7 +436,7 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
                     case "FromKeyedServicesAttribute":
                         source = ParameterBindingSource.FromKeyedServices;
                         hasExplicitSource = true;
-                        keyedRequestType = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
+                        keyedServiceKey = attr.ConstructorArguments.FirstOrDefault().Value?.ToString();
                         break;
                 }
             }
@@ -445,7 +445,7 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
                 param.Name,
                 param.Type.ToDisplayString(),
                 source,
-                keyedRequestType,
+                keyedServiceKey,
                 hasExplicitSource,
                 defaultValue));
         }
