@@ -240,7 +240,7 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
         // OrderController gives "/order". An explicit Route prefix is kept exactly as written,
         // because ToLower applies only to the fallback. The type argument list is empty for the
         // non-generic attribute.
-        var controllerClassInfo = new ControllerClassInfo(
+        return new ControllerClassInfo(
             name,
             Namespace,
             attributeData.AttributeClass?.TypeArguments.Select(t => t.ToDisplayString()).ToList() ?? new List<string>(),
@@ -250,8 +250,6 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
             classSymbol.GetAttributes().Select(t => t.AttributeClass),
             routePrefix ?? (className.StartsWith("/") ? className : "/" + className).ToLower()
         );
-
-        return controllerClassInfo;
     }
 
     /// <summary>
@@ -491,7 +489,7 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
         }
 
         // 创建方法信息
-        var methodInfo = new ControllerMethodInfo(
+        return new ControllerMethodInfo(
             method.Name,
             returnTypeStr,
             parameters,
@@ -499,7 +497,6 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
             template,
             isAsync,
             method.GetAttributes().Select(t => t.AttributeClass));
-        return methodInfo;
     }
 
     /// <summary>

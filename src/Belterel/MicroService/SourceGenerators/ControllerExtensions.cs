@@ -62,7 +62,7 @@ namespace Belterel.MicroService.SourceGenerators
             if (node is not ClassDeclarationSyntax classDeclaration) return false;
             // 通过类名或特性判断是否为控制器类
             if (classDeclaration.Identifier.Text.EndsWith("Controller")) return true;
-            if (classDeclaration.GetAttributes().Where(t => (t.Name).ToString().StartsWith("Controller")).Any()) return true;
+            if (classDeclaration.GetAttributes().Where(t => t.Name.ToString().StartsWith("Controller")).Any()) return true;
             return IsSubclassOfBaseController(classDeclaration); // 通过基类名称前缀判断是否为控制器类
         }
 
@@ -83,7 +83,7 @@ namespace Belterel.MicroService.SourceGenerators
             // 获取语义模型
             var semanticModel = context.SemanticModel;
 
-            var symbol = semanticModel.GetDeclaredSymbol(classDeclaration, cancellationToken) as INamedTypeSymbol;
+            var symbol = semanticModel.GetDeclaredSymbol(classDeclaration, cancellationToken);
             if (symbol is null) return null;
 
             // 获取方法和属性
@@ -151,12 +151,12 @@ namespace Belterel.MicroService.SourceGenerators
             // 构建AddMap
             sourceBuilder.AppendLine($"#region {controller.Name}");
             sourceBuilder.AppendLine($"var {group}= endpoints.MapGroup(\"{route}\");");
-            var securityattrs = controller.Attributes.Where(t => t is not null && (t.Name.ToString() == "SignatureAttribute" || t.Name.ToString() == "AllowUnSignatureAttribute"));
+            var securityattrs = controller.Attributes.Where(t => t is not null && (t.Name == "SignatureAttribute" || t.Name == "AllowUnSignatureAttribute"));
             if (securityattrs.Any())
             {
-                if (securityattrs.Any(t => t.Name.ToString() == "SignatureAttribute"))
+                if (securityattrs.Any(t => t.Name == "SignatureAttribute"))
                     sourceBuilder.AppendLine($"{group}.RequireSignature();");
-                if (securityattrs.Any(t => t.Name.ToString() == "AllowUnSignatureAttribute"))
+                if (securityattrs.Any(t => t.Name == "AllowUnSignatureAttribute"))
                     sourceBuilder.AppendLine($"{group}.AllowUnSignature();");
             }
             sourceBuilder.AppendLine("#region 客户类");
@@ -167,7 +167,7 @@ namespace Belterel.MicroService.SourceGenerators
                 var methodName = method.Name.ToLower();
                 var httpMethod = method.HttpMethod.ToLower();
                 var identity = controller.Name.ToLower() + "_" + methodName + "_" + httpMethod;//标记
-                var path = string.IsNullOrEmpty(method.RouteTemplate) ? methodName : (method.RouteTemplate ?? "");
+                var path = string.IsNullOrEmpty(method.RouteTemplate) ? methodName : method.RouteTemplate;
                 path = path.Replace("async", string.Empty);
                 //设置请求类型
                 string requestMethod = method.HttpMethod.ToUpper();
@@ -226,19 +226,19 @@ namespace Belterel.MicroService.SourceGenerators
                 sourceBuilder.AppendLine("              ];");
                 sourceBuilder.AppendLine("              return options;");
                 sourceBuilder.AppendLine("              })");
-                var attributes = method.Attributes.Where(t => t is not null && (t.AttributeClass.Name.ToString() == "SignatureAttribute" || t.AttributeClass.Name.ToString() == "AllowUnSignatureAttribute"));
+                var attributes = method.Attributes.Where(t => t is not null && (t.AttributeClass.Name == "SignatureAttribute" || t.AttributeClass.Name == "AllowUnSignatureAttribute"));
                 if (attributes.Any())
                 {
-                    if (attributes.Any(t => t.AttributeClass.Name.ToString() == "SignatureAttribute"))
+                    if (attributes.Any(t => t.AttributeClass.Name == "SignatureAttribute"))
                         sourceBuilder.AppendLine($"              .RequireSignature()");
-                    if (attributes.Any(t => t.AttributeClass.Name.ToString() == "AllowUnSignatureAttribute"))
+                    if (attributes.Any(t => t.AttributeClass.Name == "AllowUnSignatureAttribute"))
                         sourceBuilder.AppendLine($"              .AllowUnSignature()");
                 }
                 sourceBuilder.Append(";");
             }
             sourceBuilder.AppendLine($"         ");
             sourceBuilder.AppendLine("#endregion");
-            if (controller.GenericArguments.Count() > 0)
+            if (controller.GenericArguments.Count > 0)
             {
                 sourceBuilder.AppendLine("#region 基类方法");
                 AppendASPAPIBaseClassInterface(sourceBuilder, controller.Name, group, controller.GenericArguments[0], defaultValueFrom);

@@ -389,8 +389,7 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
         }
         
         // If there are no conditions, this is the default overload (return true for fallback)
-        var condition = conditions.Count > 0 ? string.Join(" && ", conditions) : "true";
-        return condition;
+        return conditions.Count > 0 ? string.Join(" && ", conditions) : "true";
     }
 
     private static void GenerateOverloadedMethodMapping(StringBuilder source, ControllerClassInfo controller, 

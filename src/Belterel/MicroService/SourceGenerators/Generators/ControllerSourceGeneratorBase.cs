@@ -127,9 +127,7 @@ class ControllerSourceGeneratorBase : IIncrementalGenerator
         while (currentType is not null && !currentType.Equals(compilation.ObjectType, SymbolEqualityComparer.Default))
         {
             // 获取当前类型的成员（不包含基类）
-            var currentTypeMembers = currentType.GetMembers();
-
-            foreach (var member in currentTypeMembers)
+            foreach (var member in currentType.GetMembers())
             {
                 // 检查方法是否为控制器方法
                 if (member is IMethodSymbol method
