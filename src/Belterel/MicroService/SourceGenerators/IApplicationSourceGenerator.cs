@@ -455,7 +455,7 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
 
         // 检查参数是否在路由模板中（例如，{id}）
         bool isInRoute = false;
-        if (routeTemplate != null && !string.IsNullOrEmpty(routeTemplate))
+        if (!string.IsNullOrEmpty(routeTemplate))
         {
             isInRoute = routeTemplate.Contains($"{{{param.Name}}}") || 
                        routeTemplate.Contains($"{{{param.Name}:") ||
@@ -571,7 +571,7 @@ internal class IApplicationSourceGenerator : ControllerSourceGeneratorBase
             "float" => " = 0.0f",
             "decimal" => " = 0m",
             "bool" => " = false",
-            _ => typeName.EndsWith("?") ? " = null" : " = null" // 可为 null 的引用类型使用 null
+            _ => " = null" // 可为 null 的引用类型使用 null
         };
     }
 

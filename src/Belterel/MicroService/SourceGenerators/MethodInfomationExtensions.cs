@@ -211,7 +211,7 @@ internal static class MethodInfomationExtensions
         {
             // 检查是否是路由参数
             bool isRouteParam = false;
-            if (routeTemplate != null && !string.IsNullOrEmpty(routeTemplate))
+            if (!string.IsNullOrEmpty(routeTemplate))
             {
                 // 检查 routeTemplate 是否包含参数名或 {param} 形式
                 isRouteParam =
@@ -291,7 +291,7 @@ internal static class MethodInfomationExtensions
             "float" => " = 0.0f",
             "decimal" => " = 0m",
             "bool" => " = false",
-            _ => typeName.EndsWith("?") ? " = null" : " = null",
+            _ => " = null",
         };
     }
 }
