@@ -96,7 +96,7 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
     }
 
     private static ControllerClassInfo AnalyzeControllerClass(INamedTypeSymbol classSymbol,
-        AttributeData attributeData, Compilation compilation, IEnumerable<AttributeSyntax> Attributes,
+        AttributeData attributeData, Compilation compilation, IEnumerable<AttributeSyntax> attributes,
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -227,14 +227,14 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
         // Matching is on the name exactly as written, so only [Route(...)] is found. The first
         // argument's source text is taken with its surrounding quotes trimmed, so
         // [Route("api/orders")] gives api/orders.
-        var routeAttr = Attributes.FirstOrDefault(t => t.Name.ToString() == "Route");
+        var routeAttr = attributes.FirstOrDefault(t => t.Name.ToString() == "Route");
         var routePrefix = routeAttr?.ArgumentList?.Arguments.FirstOrDefault()?.ToString().Trim('"');
         // Strips the ten-character "Controller" suffix, so OrderController becomes Order, while a
         // class named Orders keeps its full name.
         var className = classSymbol.Name.EndsWith("Controller") ? classSymbol.Name.Substring(0, classSymbol.Name.Length - 10) : classSymbol.Name;
 
         var name = classSymbol.Name;
-        var Namespace = classSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : classSymbol.ContainingNamespace.ToDisplayString();
+        var namespaceName = classSymbol.ContainingNamespace.IsGlobalNamespace ? string.Empty : classSymbol.ContainingNamespace.ToDisplayString();
 
         // Without a Route attribute the prefix is "/" plus the stripped class name, lowercased, so
         // OrderController gives "/order". An explicit Route prefix is kept exactly as written,
@@ -242,7 +242,7 @@ internal class ControllerSourceGeneratorBase : IIncrementalGenerator
         // non-generic attribute.
         return new ControllerClassInfo(
             name,
-            Namespace,
+            namespaceName,
             attributeData.AttributeClass?.TypeArguments.Select(t => t.ToDisplayString()).ToList() ?? new List<string>(),
             injectionInfos,
             hasHttpContextProperty,
